@@ -3,7 +3,7 @@ using Evtebex.CardReader;
 namespace Evtebex.Serial
 {
     /// <summary>
-    /// One decoded frame from the reader. Only type code 2 maps to IcCard; every other code is
+    /// One decoded frame from the reader. Only type code 2 maps to EM4100; every other code is
     /// Unknown.
     /// </summary>
     internal sealed class CardFrame
@@ -18,7 +18,7 @@ namespace Evtebex.Serial
         public CardFrame(byte typeCode, byte statusCode, byte payload0, byte payload1, byte payload2, byte payload3, byte extraCode, FrameKind frameKind)
         {
             this.typeCode = typeCode;
-            cardType = (typeCode == 2) ? CardType.IcCard : CardType.Unknown;
+            cardType = (typeCode == 2) ? CardType.EM4100 : CardType.Unknown;
             this.statusCode = statusCode;
             // The four payload bytes are kept in the order given, most significant first as
             // BytesToDecimalString reads them.
