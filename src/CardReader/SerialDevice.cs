@@ -413,9 +413,10 @@ namespace Evtebex.CardReader
                 return false;
             }
             SetState(SerialDeviceState.Reconnecting);
-            // WaitOne returning true means a wake signal, either a stop or data sent while
-            // waiting; both end the reconnect.
-            return !wakeEvent.WaitOne(options.ReconnectInterval) && !IsStopping();
+            // A wake signal, a stop or data sent, only cuts the wait short; only a stop ends the
+            // reconnect.
+            wakeEvent.WaitOne(options.ReconnectInterval);
+            return !IsStopping();
         }
 
         private void FlushSendQueue(ISerialDevice adapter)
