@@ -22,7 +22,7 @@ namespace Evtebex.CardReader.Example
             CardReaderApi.OnDisconnected.AddListener(() => Console.WriteLine("disconnected"));
             CardReaderApi.OnStateChanged.AddListener(state => Console.WriteLine("state: " + state));
             CardReaderApi.OnCardReceived.AddListener(card => Console.WriteLine("card: " + card.CardType + " type " + card.CardTypeCode + " number " + card.CardNumber));
-            CardReaderApi.OnError.AddListener(args2 => Console.WriteLine("error: " + args2.Exception.Message));
+            CardReaderApi.OnError.AddListener(error => Console.WriteLine("error: " + error.Exception.Message));
             gameObject.SendMessage("Start");
             CardReaderApi.Open();
 
