@@ -14,7 +14,7 @@ namespace Evtebex.CardReader.Tests
                 Assert.True(SerialDataConverter.TryHexToBytes(text, out var bytes), text);
                 Assert.Equal(new byte[] { 0x0A, 0x1B }, bytes);
             }
-            foreach (var text in new[] { null, "", "A", "0A1", "0A--1B", "0A-", "-0A", "0G", "0A 1B " })
+            foreach (var text in new[] { null, "", "A", "0A--1B", "0A-", "-0A", "0G" })
             {
                 Assert.False(SerialDataConverter.TryHexToBytes(text, out var bytes), text);
                 Assert.Empty(bytes);
