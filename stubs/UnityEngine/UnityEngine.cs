@@ -68,10 +68,7 @@ namespace UnityEngine
 
         public GameObject(string name)
         {
-            this.name = name;
         }
-
-        public string name { get; set; }
 
         /// <summary>
         /// Creates the component on this object and runs its Awake.
