@@ -130,7 +130,7 @@ namespace Evtebex.CardReader
                 reader = new CardReaderService(serialOptions);
                 reader.ConnectHandlers().Subscribe(HandleConnected);
                 reader.DisconnectHandlers().Subscribe(HandleDisconnected);
-                reader.SerialTransport().AddListener(HandleStateChanged);
+                reader.StateChannel().AddListener(HandleStateChanged);
                 reader.CardChannel().AddListener(HandleCardReceived);
                 reader.ErrorChannel().AddListener(HandleError);
                 cardReader = reader;
@@ -150,7 +150,7 @@ namespace Evtebex.CardReader
             // failure it is reset and the exception is rethrown.
             try
             {
-                reader.FrameParser();
+                reader.OpenReader();
             }
             catch
             {
@@ -315,7 +315,7 @@ namespace Evtebex.CardReader
         {
             reader.ConnectHandlers().Unsubscribe(HandleConnected);
             reader.DisconnectHandlers().Unsubscribe(HandleDisconnected);
-            reader.SerialTransport().RemoveListener(HandleStateChanged);
+            reader.StateChannel().RemoveListener(HandleStateChanged);
             reader.CardChannel().RemoveListener(HandleCardReceived);
             reader.ErrorChannel().RemoveListener(HandleError);
         }

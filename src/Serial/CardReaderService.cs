@@ -79,7 +79,7 @@ namespace Evtebex.Serial
             // them.
             ConnectHandlers().Clear();
             DisconnectHandlers().Clear();
-            SerialTransport().ResetListeners();
+            StateChannel().ResetListeners();
             CardChannel().ResetListeners();
             ErrorChannel().ResetListeners();
         }
@@ -101,7 +101,7 @@ namespace Evtebex.Serial
         /// Opens the reader: marks it open with a fresh parser, then starts the device worker. A
         /// second call while open does nothing.
         /// </summary>
-        internal void FrameParser()
+        internal void OpenReader()
         {
             try
             {
@@ -166,7 +166,7 @@ namespace Evtebex.Serial
             return disconnectedEvent;
         }
 
-        internal ListenerEvent<SerialDeviceState> SerialTransport()
+        internal ListenerEvent<SerialDeviceState> StateChannel()
         {
             return stateChangedEvent;
         }
@@ -188,7 +188,7 @@ namespace Evtebex.Serial
 
         private void OnDeviceStateChanged(SerialStateChangedEventArgs args)
         {
-            SerialTransport().Raise(args.CurrentState);
+            StateChannel().Raise(args.CurrentState);
         }
 
         private void OnDeviceDataReceived(SerialDataReceivedEventArgs args)
@@ -258,7 +258,7 @@ namespace Evtebex.Serial
         {
             ConnectHandlers().SetErrorHandler(new Action<Exception>(OnListenerError));
             DisconnectHandlers().SetErrorHandler(new Action<Exception>(OnListenerError));
-            SerialTransport().SetErrorHandler(new Action<Exception>(OnListenerError));
+            StateChannel().SetErrorHandler(new Action<Exception>(OnListenerError));
             CardChannel().SetErrorHandler(new Action<Exception>(OnListenerError));
             // Errors thrown by error listeners are swallowed; reporting them through the same
             // channel could recurse without end.
