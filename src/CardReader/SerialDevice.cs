@@ -12,7 +12,7 @@ namespace Evtebex.CardReader
     public sealed class SerialDevice : IDisposable
     {
         private readonly SerialDeviceOptions options;
-        private readonly Func<ISerialDevice> adapterFactory;
+        private readonly Func<ISerialPort> adapterFactory;
         private readonly string deviceId;
         private SerialDeviceState state;
         private Thread workerThread;
@@ -42,11 +42,11 @@ namespace Evtebex.CardReader
             // Works on a validated copy, so later changes to the caller's options do not reach the
             // running device.
             this.options = (options ?? throw new ArgumentNullException("options")).CreateValidatedCopy();
-            adapterFactory = new Func<ISerialDevice>(CreateDriver);
+            adapterFactory = new Func<ISerialPort>(CreateDriver);
             RegisterErrorHandlers();
         }
 
-        internal SerialDevice(SerialDeviceOptions options, Func<ISerialDevice> adapterFactory)
+        internal SerialDevice(SerialDeviceOptions options, Func<ISerialPort> adapterFactory)
         {
             this.options = (options ?? throw new ArgumentNullException("options")).CreateValidatedCopy();
             this.adapterFactory = (adapterFactory ?? throw new ArgumentNullException("adapterFactory"));
@@ -292,7 +292,7 @@ namespace Evtebex.CardReader
         /// </summary>
         private void RunWorker()
         {
-            ISerialDevice adapter = null;
+            ISerialPort adapter = null;
             bool connected = false;
             try
             {
@@ -419,7 +419,7 @@ namespace Evtebex.CardReader
             return !IsStopping();
         }
 
-        private void FlushSendQueue(ISerialDevice adapter)
+        private void FlushSendQueue(ISerialPort adapter)
         {
             while (!IsStopping())
             {
@@ -561,13 +561,13 @@ namespace Evtebex.CardReader
             Interlocked.Exchange(ref pendingSendCount, 0);
         }
 
-        private void CloseAdapter(ref ISerialDevice adapter)
+        private void CloseAdapter(ref ISerialPort adapter)
         {
             if (adapter == null)
             {
                 return;
             }
-            ISerialDevice current = adapter;
+            ISerialPort current = adapter;
             // The caller's reference is cleared first, so the finally block does not close the
             // same adapter twice.
             adapter = null;
@@ -613,7 +613,7 @@ namespace Evtebex.CardReader
             }
         }
 
-        private ISerialDevice CreateDriver()
+        private ISerialPort CreateDriver()
         {
             return new SerialPortDriver(options);
         }

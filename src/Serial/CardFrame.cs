@@ -59,7 +59,7 @@ namespace Evtebex.Serial
             return extraCode;
         }
 
-        public FrameKind GetChecksum()
+        public FrameKind GetFrameKind()
         {
             return frameKind;
         }

@@ -6,7 +6,7 @@ namespace Evtebex.Serial
     /// <summary>
     /// Abstraction over the serial port; only SerialPortDriver implements it here.
     /// </summary>
-    internal interface ISerialDevice : IDisposable
+    internal interface ISerialPort : IDisposable
     {
         bool IsOpen();
         void Open();
@@ -15,9 +15,9 @@ namespace Evtebex.Serial
         void Write(byte[] buffer, int offset, int count);
     }
 
-    internal sealed class SerialPortDriver : ISerialDevice
+    internal sealed class SerialPortDriver : ISerialPort
     {
-        private readonly System.IO.Ports.SerialPort port;
+        private readonly SerialPort port;
 
         /// <summary>
         /// Builds the port without opening it, so settings that cannot be used surface at Open, not
@@ -25,7 +25,7 @@ namespace Evtebex.Serial
         /// </summary>
         internal SerialPortDriver(Evtebex.CardReader.SerialDeviceOptions options)
         {
-            port = new System.IO.Ports.SerialPort(options.PortName, options.BaudRate, options.Parity,
+            port = new SerialPort(options.PortName, options.BaudRate, options.Parity,
                 options.DataBits, options.StopBits)
             {
                 Handshake = options.Handshake,
