@@ -9,7 +9,7 @@ namespace Evtebex.Serial
     /// </summary>
     internal sealed class CardFrameParser
     {
-        private readonly System.Collections.Generic.List<byte> pending = new List<byte>(FrameLength);
+        private readonly List<byte> pending = new List<byte>(FrameLength);
 
         internal const byte StartByte = 0x02;
         internal const byte EndByte = 0x03;
@@ -27,24 +27,24 @@ namespace Evtebex.Serial
                 pending.Add(buffer[offset + i]);
             }
 
-            var frames = new System.Collections.Generic.List<CardFrame>();
+            var frames = new List<CardFrame>();
             ExtractFrames(frames);
             return frames;
         }
 
-        void ExtractFrames(System.Collections.Generic.List<CardFrame> frames)
+        void ExtractFrames(List<CardFrame> frames)
         {
             while (true)
             {
                 AlignToStartByte();
-                if (pending.Count < 9)
+                if (pending.Count < FrameLength)
                 {
                     return;
                 }
 
                 // A 0x02 with no 0x03 eight bytes later is a false start. Drop only that byte and
                 // realign, so a real frame starting inside it is still found.
-                if (pending[8] != 0x03)
+                if (pending[FrameLength - 1] != EndByte)
                 {
                     pending.RemoveAt(0);
                     continue;
@@ -53,7 +53,7 @@ namespace Evtebex.Serial
                 // The first two fields are built from index 2 and then index 1, in that order.
                 frames.Add(new CardFrame(pending[2], pending[1], pending[3], pending[4], pending[5], pending[6],
                     pending[7], FrameKind.Standard));
-                pending.RemoveRange(0, 9);
+                pending.RemoveRange(0, FrameLength);
             }
         }
 
@@ -61,7 +61,7 @@ namespace Evtebex.Serial
         {
             // With no start byte, all buffered bytes are discarded, since none of them can begin a
             // frame.
-            var start = pending.IndexOf(0x02);
+            var start = pending.IndexOf(StartByte);
             if (start > 0)
             {
                 pending.RemoveRange(0, start);
