@@ -25,12 +25,12 @@ namespace Evtebex.CardReader
             {
                 throw new ArgumentException("data 最多支持 8 个字节。", "data");
             }
-            ulong num = 0UL;
+            ulong value = 0UL;
             for (int i = 0; i < data.Length; i++)
             {
-                num = (num << 8 | data[i]);
+                value = value << 8 | data[i];
             }
-            string text = num.ToString(CultureInfo.InvariantCulture);
+            string text = value.ToString(CultureInfo.InvariantCulture);
             // digits only pads; a longer number is returned whole, never cut down.
             if (digits <= text.Length)
             {
@@ -75,9 +75,9 @@ namespace Evtebex.CardReader
             {
                 return false;
             }
-            List<byte> list = new List<byte>();
-            bool flag = false;
-            int num = 0;
+            List<byte> nibbles = new List<byte>();
+            bool afterSeparator = false;
+            int digitsInPair = 0;
             for (int i = 0; i < hex.Length; i++)
             {
                 char c = hex[i];
@@ -85,28 +85,28 @@ namespace Evtebex.CardReader
                 {
                     // Starts a new pair when two digits have been read with no separator in
                     // between, so runs such as "0A1B" are allowed.
-                    if (num == 2)
+                    if (digitsInPair == 2)
                     {
-                        num = 0;
+                        digitsInPair = 0;
                     }
-                    list.Add((byte)ToHexValue(c));
-                    num++;
-                    if (num > 2)
+                    nibbles.Add((byte)ToHexValue(c));
+                    digitsInPair++;
+                    if (digitsInPair > 2)
                     {
                         return false;
                     }
-                    flag = false;
+                    afterSeparator = false;
                 }
                 else if (c == ' ' || c == '-' || c == ',')
                 {
                     // A separator is only allowed right after a full pair and never twice in a
                     // row.
-                    if (num != 2 || flag)
+                    if (digitsInPair != 2 || afterSeparator)
                     {
                         return false;
                     }
-                    flag = true;
-                    num = 0;
+                    afterSeparator = true;
+                    digitsInPair = 0;
                 }
                 else
                 {
@@ -114,15 +114,15 @@ namespace Evtebex.CardReader
                 }
             }
             // Needs at least one digit, no separator at the end, and a complete final pair; the
-            // list count is then even.
-            if (list.Count == 0 || flag || num != 2)
+            // nibble count is then even.
+            if (nibbles.Count == 0 || afterSeparator || digitsInPair != 2)
             {
                 return false;
             }
-            bytes = new byte[list.Count / 2];
+            bytes = new byte[nibbles.Count / 2];
             for (int j = 0; j < bytes.Length; j++)
             {
-                bytes[j] = (byte)(list[j * 2] << 4 | list[j * 2 + 1]);
+                bytes[j] = (byte)(nibbles[j * 2] << 4 | nibbles[j * 2 + 1]);
             }
             return true;
         }
@@ -133,36 +133,36 @@ namespace Evtebex.CardReader
             {
                 throw new ArgumentNullException("data");
             }
-            string text = separator ?? string.Empty;
+            string separatorText = separator ?? string.Empty;
             // Sized ahead from the byte count so the builder does not grow.
-            StringBuilder stringBuilder = new StringBuilder(data.Length * (2 + text.Length));
+            StringBuilder stringBuilder = new StringBuilder(data.Length * (2 + separatorText.Length));
             for (int i = 0; i < data.Length; i++)
             {
                 if (i > 0)
                 {
-                    stringBuilder.Append(text);
+                    stringBuilder.Append(separatorText);
                 }
                 stringBuilder.Append(data[i].ToString("X2"));
             }
             return stringBuilder.ToString();
         }
 
-        private static bool IsHexDigit(char b)
+        private static bool IsHexDigit(char c)
         {
-            return (b >= '0' && b <= '9') || (b >= 'A' && b <= 'F') || (b >= 'a' && b <= 'f');
+            return (c >= '0' && c <= '9') || (c >= 'A' && c <= 'F') || (c >= 'a' && c <= 'f');
         }
 
-        private static int ToHexValue(char b)
+        private static int ToHexValue(char c)
         {
-            if (b >= '0' && b <= '9')
+            if (c >= '0' && c <= '9')
             {
-                return b - '0';
+                return c - '0';
             }
-            if (b >= 'A' && b <= 'F')
+            if (c >= 'A' && c <= 'F')
             {
-                return b - 'A' + 10;
+                return c - 'A' + 10;
             }
-            return b - 'a' + 10;
+            return c - 'a' + 10;
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Evtebex.CardReader
 
         public SerialDevice(string deviceId, SerialDeviceOptions options)
         {
-            this.deviceId = ((deviceId != null) ? deviceId : string.Empty);
+            this.deviceId = deviceId ?? string.Empty;
             // Works on a validated copy, so later changes to the caller's options do not reach the
             // running device.
             this.options = (options ?? throw new ArgumentNullException("options")).CreateValidatedCopy();
@@ -162,7 +162,7 @@ namespace Evtebex.CardReader
         public void Stop()
         {
             Thread thread;
-            SerialStateChangedEventArgs arg;
+            SerialStateChangedEventArgs stateChange;
             lock (syncRoot)
             {
                 if (disposed)
@@ -176,17 +176,17 @@ namespace Evtebex.CardReader
                 thread = workerThread;
                 if (thread == null)
                 {
-                    arg = ChangeState(SerialDeviceState.Disconnected);
+                    stateChange = ChangeState(SerialDeviceState.Disconnected);
                 }
                 else
                 {
-                    arg = ChangeState(SerialDeviceState.Closing);
+                    stateChange = ChangeState(SerialDeviceState.Closing);
                     // Wakes the worker if it is waiting out a reconnect delay, so the stop takes
                     // effect without waiting for the interval.
                     wakeEvent.Set();
                 }
             }
-            RaiseStateChanged(arg);
+            RaiseStateChanged(stateChange);
             // Join is skipped when Stop is called from a worker callback, since a thread joining
             // itself would block forever.
             if (thread != Thread.CurrentThread)
@@ -238,8 +238,8 @@ namespace Evtebex.CardReader
         public void Dispose()
         {
             Thread thread;
-            SerialStateChangedEventArgs arg;
-            bool flag = false;
+            SerialStateChangedEventArgs stateChange;
+            bool noWorker = false;
             lock (syncRoot)
             {
                 if (disposed)
@@ -253,19 +253,19 @@ namespace Evtebex.CardReader
                 thread = workerThread;
                 if (thread == null)
                 {
-                    arg = ChangeState(SerialDeviceState.Disposed);
-                    flag = true;
+                    stateChange = ChangeState(SerialDeviceState.Disposed);
+                    noWorker = true;
                 }
                 else
                 {
-                    arg = ChangeState(SerialDeviceState.Closing);
+                    stateChange = ChangeState(SerialDeviceState.Closing);
                     wakeEvent.Set();
                 }
             }
-            RaiseStateChanged(arg);
+            RaiseStateChanged(stateChange);
             // With no worker the wake event is disposed here; otherwise the worker's finally block
             // or the join below does it, and DisposeWakeEvent only acts once.
-            if (flag)
+            if (noWorker)
             {
                 DisposeWakeEvent();
             }
@@ -313,10 +313,10 @@ namespace Evtebex.CardReader
                         SetState(SerialDeviceState.Connected);
                         Dispatch(new Action(RaiseConnected), true);
                     }
-                    catch (Exception arg)
+                    catch (Exception ex)
                     {
                         CloseAdapter(ref adapter);
-                        ReportError(SerialPortErrorCode.OpenFailed, arg, true);
+                        ReportError(SerialPortErrorCode.OpenFailed, ex, true);
                         if (!WaitForReconnect())
                         {
                             break;
@@ -330,33 +330,33 @@ namespace Evtebex.CardReader
                         {
                             FlushSendQueue(adapter);
                         }
-                        catch (Exception arg2)
+                        catch (Exception ex)
                         {
                             failed = true;
-                            ReportError(SerialPortErrorCode.WriteFailed, arg2, true);
+                            ReportError(SerialPortErrorCode.WriteFailed, ex, true);
                             break;
                         }
                         try
                         {
                             // Read returns the bytes now available; a timeout only means nothing
                             // arrived, and the loop continues.
-                            byte[] array = new byte[4096];
-                            int num = adapter.Read(array, 0, array.Length);
-                            if (num > 0)
+                            byte[] buffer = new byte[4096];
+                            int count = adapter.Read(buffer, 0, buffer.Length);
+                            if (count > 0)
                             {
                                 // Copied so the dispatched callback holds its own buffer.
-                                byte[] dataCopy = new byte[num];
-                                System.Buffer.BlockCopy(array, 0, dataCopy, 0, num);
+                                byte[] dataCopy = new byte[count];
+                                Buffer.BlockCopy(buffer, 0, dataCopy, 0, count);
                                 Dispatch(() => dataReceivedEvent.Raise(new SerialDataReceivedEventArgs(deviceId, options.PortName, dataCopy)), true);
                             }
                         }
                         catch (TimeoutException)
                         {
                         }
-                        catch (Exception arg3)
+                        catch (Exception ex)
                         {
                             failed = true;
-                            ReportError(SerialPortErrorCode.ReadFailed, arg3, true);
+                            ReportError(SerialPortErrorCode.ReadFailed, ex, true);
                             break;
                         }
                     }
@@ -376,9 +376,9 @@ namespace Evtebex.CardReader
                     }
                 }
             }
-            catch (Exception arg4)
+            catch (Exception ex)
             {
-                ReportError(SerialPortErrorCode.ReceiveLoopFailed, arg4, false);
+                ReportError(SerialPortErrorCode.ReceiveLoopFailed, ex, false);
                 CloseAdapter(ref adapter);
                 ResetSendQueue();
             }
@@ -386,14 +386,14 @@ namespace Evtebex.CardReader
             {
                 CloseAdapter(ref adapter);
                 ResetSendQueue();
-                SerialStateChangedEventArgs arg5;
+                SerialStateChangedEventArgs stateChange;
                 lock (syncRoot)
                 {
                     // Cleared under the lock so Start can create a new worker once this one ends.
                     workerThread = null;
-                    arg5 = ChangeState(disposed ? SerialDeviceState.Disposed : SerialDeviceState.Disconnected);
+                    stateChange = ChangeState(disposed ? SerialDeviceState.Disposed : SerialDeviceState.Disconnected);
                 }
-                RaiseStateChanged(arg5);
+                RaiseStateChanged(stateChange);
                 if (disposed)
                 {
                     DisposeWakeEvent();
@@ -441,22 +441,20 @@ namespace Evtebex.CardReader
 
         private bool IsStopping()
         {
-            bool result;
             lock (syncRoot)
             {
-                result = (stopRequested || disposed);
+                return stopRequested || disposed;
             }
-            return result;
         }
 
         private void SetState(SerialDeviceState newState)
         {
-            SerialStateChangedEventArgs arg;
+            SerialStateChangedEventArgs stateChange;
             lock (syncRoot)
             {
-                arg = ChangeState(newState);
+                stateChange = ChangeState(newState);
             }
-            RaiseStateChanged(arg);
+            RaiseStateChanged(stateChange);
         }
 
         /// <summary>
@@ -512,11 +510,11 @@ namespace Evtebex.CardReader
             {
                 action();
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
                 if (reportErrors)
                 {
-                    ReportError(SerialPortErrorCode.ReceiveLoopFailed, arg, true);
+                    ReportError(SerialPortErrorCode.ReceiveLoopFailed, ex, true);
                 }
             }
         }
@@ -540,9 +538,9 @@ namespace Evtebex.CardReader
                 }
                 lastErrorSignature = errorSignature;
             }
-            SerialErrorEventArgs arg = new SerialErrorEventArgs(deviceId, options.PortName, errorCode, exception.Message, exception, recoverable);
+            SerialErrorEventArgs errorArgs = new SerialErrorEventArgs(deviceId, options.PortName, errorCode, exception.Message, exception, recoverable);
             // reportErrors is false so a failing error listener cannot feed back into ReportError.
-            Dispatch(() => errorEvent.Raise(arg), false);
+            Dispatch(() => errorEvent.Raise(errorArgs), false);
         }
 
         private void ResetSendQueue()
@@ -578,17 +576,17 @@ namespace Evtebex.CardReader
                     current.Close();
                 }
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
-                ReportError(SerialPortErrorCode.CloseFailed, arg, true);
+                ReportError(SerialPortErrorCode.CloseFailed, ex, true);
             }
             try
             {
                 current.Dispose();
             }
-            catch (Exception arg2)
+            catch (Exception ex)
             {
-                ReportError(SerialPortErrorCode.CloseFailed, arg2, true);
+                ReportError(SerialPortErrorCode.CloseFailed, ex, true);
             }
         }
 

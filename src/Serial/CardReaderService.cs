@@ -195,7 +195,7 @@ namespace Evtebex.Serial
         {
             try
             {
-                IReadOnlyList<CardFrame> allMessages;
+                IReadOnlyList<CardFrame> frames;
                 lock (syncRoot)
                 {
                     // Data arriving after CloseReader or Dispose is ignored rather than parsed.
@@ -207,21 +207,21 @@ namespace Evtebex.Serial
                     {
                         // One chunk may complete zero, one or several frames; incomplete bytes
                         // stay inside the parser for the next chunk.
-                        allMessages = parser.Parse(args.Data, 0, args.Data.Length);
+                        frames = parser.Parse(args.Data, 0, args.Data.Length);
                     }
                 }
                 // Listeners are raised outside syncRoot so a listener calling back into this
                 // service cannot deadlock.
-                for (int i = 0; i < allMessages.Count; i++)
+                for (int i = 0; i < frames.Count; i++)
                 {
-                    CardChannel().Raise(new CardReceivedEventArgs(ToCardInfo(allMessages[i])));
+                    CardChannel().Raise(new CardReceivedEventArgs(ToCardInfo(frames[i])));
                 }
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
                 // A parse failure or a card whose number cannot be built becomes an error event;
                 // the remaining cards of that chunk are not raised.
-                ReportError(new CardReaderException("Protocol Parser 处理串口数据失败。", arg));
+                ReportError(new CardReaderException("Protocol Parser 处理串口数据失败。", ex));
             }
         }
 
