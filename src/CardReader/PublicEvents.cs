@@ -19,11 +19,11 @@ namespace Evtebex.Serial
     /// without locking, so listeners may add or remove handlers during a raise without breaking the
     /// loop.
     /// </summary>
-    internal sealed class ListenerEvent<T0> : Evtebex.CardReader.IListenerEvent<T0>
+    internal sealed class ListenerEvent<T> : Evtebex.CardReader.IListenerEvent<T>
     {
         private readonly object _syncRoot = new object();
-        private readonly List<Action<T0>> _listeners = new List<Action<T0>>();
-        private Action<T0>[] _snapshot = Array.Empty<Action<T0>>();
+        private readonly List<Action<T>> _listeners = new List<Action<T>>();
+        private Action<T>[] _snapshot = Array.Empty<Action<T>>();
         private Action<Exception> _errorHandler;
 
         internal Action<Exception> GetErrorHandler()
@@ -40,7 +40,7 @@ namespace Evtebex.Serial
         /// Null and duplicate listeners are ignored, so each delegate is called at most once per
         /// raise.
         /// </summary>
-        public void AddListener(Action<T0> listener)
+        public void AddListener(Action<T> listener)
         {
             if (listener == null)
             {
@@ -61,7 +61,7 @@ namespace Evtebex.Serial
             }
         }
 
-        public void RemoveListener(Action<T0> listener)
+        public void RemoveListener(Action<T> listener)
         {
             if (listener == null)
             {
@@ -84,7 +84,7 @@ namespace Evtebex.Serial
             lock (_syncRoot)
             {
                 _listeners.Clear();
-                Volatile.Write(ref _snapshot, Array.Empty<Action<T0>>());
+                Volatile.Write(ref _snapshot, Array.Empty<Action<T>>());
             }
         }
 
@@ -93,7 +93,7 @@ namespace Evtebex.Serial
         /// next call on. A throwing listener does not stop the rest. Its exception goes to the
         /// error handler, or is dropped if none is set.
         /// </summary>
-        internal void Raise(T0 value)
+        internal void Raise(T value)
         {
             var snapshot = Volatile.Read(ref _snapshot);
             for (var i = 0; i < snapshot.Length; i++)
